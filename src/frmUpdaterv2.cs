@@ -61,6 +61,10 @@ namespace UpdaterV2
         public frmUpdaterv2()
         {
             InitializeComponent();
+            if (!string.IsNullOrWhiteSpace(_iniislem.oku("ClientSettings", "Url")))
+            {
+                url = _iniislem.oku("ClientSettings", "Url");
+            }
             this.Size = new Size(592, 303);
             pictureBox1.Size = new Size(592, 303);
             pictureBox1.Image = GetImage(imagePath);
@@ -74,7 +78,7 @@ namespace UpdaterV2
                 var sayf = folder.GetFiles("*.zip").Where(s => s.Name.Length==40).ToList();
                 foreach (var file in sayf)
                 {
-                    if (file.Length == 0)
+                    if (file.Length == 0 && file.FullName != downloadFilePath)
                     {
                         File.Delete(file.FullName);
                     }
@@ -312,7 +316,7 @@ namespace UpdaterV2
         }
         private void BackgroundDirectoryWatcher()
         {
-            string path = Application.StartupPath + "\\files\\";
+            string path = Path.Combine(Application.StartupPath, "files");
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
