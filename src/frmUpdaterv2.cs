@@ -61,9 +61,10 @@ namespace UpdaterV2
         public frmUpdaterv2()
         {
             InitializeComponent();
-            if (!string.IsNullOrWhiteSpace(_iniislem.oku("ClientSettings", "Url")))
+            string ayarUrl = _iniislem.oku("ClientSettings", "Url");
+            if (!string.IsNullOrWhiteSpace(ayarUrl))
             {
-                url = _iniislem.oku("ClientSettings", "Url");
+                url = ayarUrl;
             }
             this.Size = new Size(592, 303);
             pictureBox1.Size = new Size(592, 303);
