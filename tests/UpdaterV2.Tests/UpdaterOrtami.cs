@@ -83,14 +83,17 @@ namespace UpdaterV2.Tests
 
         public void UpdaterBaslat()
         {
-            Calistir(Klasor, "Updater.exe", "");
+            Calistir(Klasor, "Updater.exe", "", Path.Combine(Klasor, "fonts.conf"));
         }
 
-        void Calistir(string klasor, string exe, string argumanlar)
+        void Calistir(string klasor, string exe, string argumanlar, string fontAyari = null)
         {
             var bilgi = new ProcessStartInfo("mono", exe + " " + argumanlar) { WorkingDirectory = klasor, UseShellExecute = false };
             bilgi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            bilgi.EnvironmentVariables["FONTCONFIG_FILE"] = Path.Combine(klasor, "fonts.conf");
+            if (fontAyari != null)
+            {
+                bilgi.EnvironmentVariables["FONTCONFIG_FILE"] = fontAyari;
+            }
             surecler.Add(Process.Start(bilgi));
         }
 
