@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 
 namespace ModuleStandIn
 {
@@ -12,7 +13,23 @@ namespace ModuleStandIn
         static void Main(string[] args)
         {
             string yol = Assembly.GetEntryAssembly().Location;
-            File.AppendAllText(Path.Combine(Path.GetDirectoryName(yol), "started.txt"), Path.GetFileName(yol) + " " + string.Join(" ", args) + Environment.NewLine);
+            string liste = Path.Combine(Path.GetDirectoryName(yol), "started.txt");
+            // Two stand-ins start at once (the service and the module); Mono's append mode is no
+            // O_APPEND, so the one that creates the lock file writes first.
+            while (true)
+            {
+                try
+                {
+                    new FileStream(liste + ".lock", FileMode.CreateNew).Dispose();
+                    break;
+                }
+                catch (IOException)
+                {
+                    Thread.Sleep(20);
+                }
+            }
+            File.AppendAllText(liste, Path.GetFileName(yol) + " " + string.Join(" ", args) + Environment.NewLine);
+            File.Delete(liste + ".lock");
         }
     }
 }
