@@ -97,11 +97,11 @@ namespace UpdaterV2
             {
                 if (new FileInfo(imagePath).Length > 0)
                 {
-                    var fileStream = new FileStream(imagePath, FileMode.OpenOrCreate);
-                    var img = Image.FromStream(fileStream);                    
-                    fileStream.Flush();
-                    fileStream.Close();
-                    return img;
+                    using (var fileStream = new FileStream(imagePath, FileMode.Open, FileAccess.Read))
+                    using (var img = Image.FromStream(fileStream))
+                    {
+                        return new Bitmap(img);
+                    }
                 }
                 else
                 {
@@ -250,6 +250,7 @@ namespace UpdaterV2
                     {
                         CheckLouncherUpdate(versionServer.FilePath);
                         Application.DoEvents();
+                        await UpdateStart();
                     }
                 }
                 else //Launcherı güncelliyor en yeni versiyon kurulu olan
@@ -325,6 +326,7 @@ namespace UpdaterV2
             System.IO.FileSystemWatcher watcher;
             watcher = new System.IO.FileSystemWatcher();
             watcher.Path = path;
+            watcher.SynchronizingObject = this;
             watcher.InternalBufferSize = 10240;
             watcher.IncludeSubdirectories = false;
 
@@ -347,8 +349,7 @@ namespace UpdaterV2
             {
                 if (File.Exists(imagePath))
                 {
-                    Image source = Image.FromFile(imagePath);
-                    pictureBox1.Image = source;
+                    pictureBox1.Image = GetImage(imagePath);
                 }
             });
             watcher.Renamed += new RenamedEventHandler(async (s, evnt) =>
@@ -412,7 +413,7 @@ namespace UpdaterV2
             string durum = "";
             double bytesIn = double.Parse(e.BytesReceived.ToString());
             double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
-            double percentage = bytesIn / totalBytes * 100;
+            double percentage = totalBytes > 0 ? bytesIn / totalBytes * 100 : 0;
             durum = string.Format("İndirilen : %{0} - {1} / {2}", int.Parse(Math.Truncate(percentage).ToString()), SizeSuffix(e.BytesReceived), SizeSuffix(e.TotalBytesToReceive));
             ChanceProgressLabel(durum);
             ChanceProgressbarValue(int.Parse(Math.Truncate(percentage).ToString()));
@@ -721,7 +722,7 @@ namespace UpdaterV2
         {
             double bytesIn = double.Parse(e.BytesReceived.ToString());
             double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
-            double percentage = bytesIn / totalBytes * 100;
+            double percentage = totalBytes > 0 ? bytesIn / totalBytes * 100 : 0;
             ChanceProgressLabel(string.Format("İndirilen : %{0} - {1} / {2}", int.Parse(Math.Truncate(percentage).ToString()), SizeSuffix(e.BytesReceived), SizeSuffix(e.TotalBytesToReceive)));
             ChanceProgressbarValue(int.Parse(Math.Truncate(percentage).ToString()));
         }
@@ -801,29 +802,34 @@ namespace UpdaterV2
 
                 //dosya indirildi, zipi açıyor
                 ChanceProgressLabel("Dosya çıkartılıyor..");
+                bool cikartilamadi = false;
                 await Task.Factory.StartNew(() =>
                 {
                     try
                     {
-                        Application.DoEvents();
-                        using (var ra = new RarArchive(downloadFilePath))
+                        try
                         {
-                            ra.ExtractToDirectory(AppDomain.CurrentDomain.BaseDirectory);
-                            _iniislem.yaz("ClientSettings", "Version", versionServer.AppVersion.ToString());
+                            Application.DoEvents();
+                            using (var ra = new RarArchive(downloadFilePath))
+                            {
+                                ra.ExtractToDirectory(AppDomain.CurrentDomain.BaseDirectory);
+                                _iniislem.yaz("ClientSettings", "Version", versionServer.AppVersion.ToString());
+                            }
                         }
-                    }
-                    catch (InvalidDataException ex)
-                    {
-                        Thread.Sleep(100);
-                        Application.DoEvents();
-                        using (Archive af = new Archive(downloadFilePath))
-                        { //load archive
-                            af.ExtractToDirectory(AppDomain.CurrentDomain.BaseDirectory);
-                            _iniislem.yaz("ClientSettings", "Version", versionServer.AppVersion.ToString());
+                        catch (InvalidDataException ex)
+                        {
+                            Thread.Sleep(100);
+                            Application.DoEvents();
+                            using (Archive af = new Archive(downloadFilePath))
+                            { //load archive
+                                af.ExtractToDirectory(AppDomain.CurrentDomain.BaseDirectory);
+                                _iniislem.yaz("ClientSettings", "Version", versionServer.AppVersion.ToString());
+                            }
                         }
                     }
                     catch (Exception ex)
                     {
+                        cikartilamadi = true;
                         var calaba = JsonConvert.SerializeObject(ex);
                         Log.HataLoguYaz("Module_DownloadFileCompleted => " + ex);
                         MessageBox.Show("Module_DownloadFileCompleted => " + ex);
@@ -866,7 +872,14 @@ namespace UpdaterV2
                 catch (Exception ex)
                 {
                 }
-                await UpdateStart();
+                if (cikartilamadi)
+                {
+                    ModulBaslat(500, moduleName);
+                }
+                else
+                {
+                    await UpdateStart();
+                }
             }
             else
             {

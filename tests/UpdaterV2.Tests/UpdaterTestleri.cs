@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -61,6 +62,21 @@ namespace UpdaterV2.Tests
         }
 
         [Fact]
+        public void LauncherPaketiBossaModulBaslatilir()
+        {
+            using (var ortam = new UpdaterOrtami("[ClientSettings]\nModulName=KIOSKV2\nVersion=1.0.0.0\n"))
+            {
+                Directory.CreateDirectory(Path.Combine(ortam.PaketKlasoru, "launcher"));
+                File.WriteAllBytes(Path.Combine(ortam.PaketKlasoru, "launcher", "2.0.0.0.zip"), new byte[0]);
+                File.AppendAllText(ortam.Yol("Ayarlar.ini"), "Url=" + ortam.SunucuBaslat() + "\n");
+                ortam.ModulKopyala("KioskWinApp.exe");
+                ortam.UpdaterBaslat();
+
+                Assert.True(UpdaterOrtami.Bekle(() => ortam.Baslatilanlar().Contains("KioskWinApp.exe appIsAvailable:True")));
+            }
+        }
+
+        [Fact]
         public void ModulGuncellemesiAcilirVersiyonYazilirVeModulBaslatilir()
         {
             using (var ortam = new UpdaterOrtami("[ClientSettings]\nModulName=KIOSKV2\nVersion=1.0.0.0\n"))
@@ -83,6 +99,26 @@ namespace UpdaterV2.Tests
                 Assert.Equal("yeni ayar", File.ReadAllText(ortam.Yol(Path.Combine("Veri", "ayar.txt"))));
                 Assert.Contains("Version=1.1.0.0", File.ReadAllText(ortam.Yol("Ayarlar.ini")));
                 Assert.Empty(Directory.GetFiles(ortam.Klasor, "*.zip"));
+            }
+        }
+
+        [Fact]
+        public void ModulPaketiAcilamazsaTekrarIndirilmezModulBaslatilir()
+        {
+            using (var ortam = new UpdaterOrtami("[ClientSettings]\nModulName=KIOSKV2\nVersion=1.0.0.0\n"))
+            {
+                Directory.CreateDirectory(Path.Combine(ortam.PaketKlasoru, "kioskv2"));
+                File.WriteAllText(Path.Combine(ortam.PaketKlasoru, "kioskv2", "1.1.0.0.zip"), "bozuk paket");
+                File.AppendAllText(ortam.Yol("Ayarlar.ini"), "Url=" + ortam.SunucuBaslat() + "\n");
+                ortam.ModulKopyala("KioskWinApp.exe");
+                ortam.UpdaterBaslat();
+
+                // The error's message box: its OK button is clicked once, as a user clicks it.
+                var tikla = Process.Start(new ProcessStartInfo("timeout", "90 xdotool search --sync --onlyvisible --name ^OK$ mousemove --window %1 5 5 click 1") { UseShellExecute = false });
+                tikla.WaitForExit();
+                Assert.Equal(0, tikla.ExitCode);
+                Assert.True(UpdaterOrtami.Bekle(() => ortam.Baslatilanlar().Contains("KioskWinApp.exe appIsAvailable:True")));
+                Assert.Contains("Version=1.0.0.0", File.ReadAllText(ortam.Yol("Ayarlar.ini")));
             }
         }
 
