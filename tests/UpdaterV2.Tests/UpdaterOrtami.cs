@@ -19,7 +19,7 @@ namespace UpdaterV2.Tests
         // tests/UpdaterV2.Tests/bin/<yapılandırma>/net48/
         static readonly string testCiktisi = AppDomain.CurrentDomain.BaseDirectory;
         public readonly string Klasor = Path.Combine(Path.GetTempPath(), "UpdaterTest" + Guid.NewGuid().ToString("N"));
-        public readonly string PaketKlasoru;
+        readonly string PaketKlasoru;
         readonly List<Process> surecler = new List<Process>();
 
         public UpdaterOrtami(string ayarlar)
@@ -59,8 +59,14 @@ namespace UpdaterV2.Tests
             return port;
         }
 
-        /// <summary>Starts UpdateServer.exe on a free port and returns its address.</summary>
-        public string SunucuBaslat()
+        /// <summary>The path of package &lt;dosya&gt; of module &lt;modul&gt; on the server; its folder is made.</summary>
+        public string PaketYolu(string modul, string dosya)
+        {
+            return Path.Combine(Directory.CreateDirectory(Path.Combine(PaketKlasoru, modul)).FullName, dosya);
+        }
+
+        /// <summary>Starts UpdateServer.exe on a free port and writes its address to Ayarlar.ini as Url.</summary>
+        public void SunucuBaslat()
         {
             int port = BosPort();
             Calistir(CiktiKlasoru(Path.Combine("stubs", "UpdateServer")), "UpdateServer.exe", $"\"{PaketKlasoru}\" {port}");
@@ -78,7 +84,7 @@ namespace UpdaterV2.Tests
                     return false;
                 }
             }), "UpdateServer dinlemeye başlamadı");
-            return $"http://127.0.0.1:{port}/";
+            File.AppendAllText(Yol("Ayarlar.ini"), $"Url=http://127.0.0.1:{port}/\n");
         }
 
         public void UpdaterBaslat()

@@ -48,9 +48,8 @@ namespace UpdaterV2.Tests
             using (var ortam = new UpdaterOrtami("[ClientSettings]\nModulName=KIOSKV2\nVersion=1.0.0.0\n"))
             {
                 byte[] paket = Encoding.UTF8.GetBytes("launcher paketi 2.0.0.0");
-                Directory.CreateDirectory(Path.Combine(ortam.PaketKlasoru, "launcher"));
-                File.WriteAllBytes(Path.Combine(ortam.PaketKlasoru, "launcher", "2.0.0.0.zip"), paket);
-                File.AppendAllText(ortam.Yol("Ayarlar.ini"), "Url=" + ortam.SunucuBaslat() + "\n");
+                File.WriteAllBytes(ortam.PaketYolu("launcher", "2.0.0.0.zip"), paket);
+                ortam.SunucuBaslat();
                 ortam.ModulKopyala("Updater.Update.exe");
                 ortam.UpdaterBaslat();
 
@@ -66,9 +65,8 @@ namespace UpdaterV2.Tests
         {
             using (var ortam = new UpdaterOrtami("[ClientSettings]\nModulName=KIOSKV2\nVersion=1.0.0.0\n"))
             {
-                Directory.CreateDirectory(Path.Combine(ortam.PaketKlasoru, "launcher"));
-                File.WriteAllBytes(Path.Combine(ortam.PaketKlasoru, "launcher", "2.0.0.0.zip"), new byte[0]);
-                File.AppendAllText(ortam.Yol("Ayarlar.ini"), "Url=" + ortam.SunucuBaslat() + "\n");
+                File.WriteAllBytes(ortam.PaketYolu("launcher", "2.0.0.0.zip"), new byte[0]);
+                ortam.SunucuBaslat();
                 ortam.ModulKopyala("KioskWinApp.exe");
                 ortam.UpdaterBaslat();
 
@@ -81,8 +79,7 @@ namespace UpdaterV2.Tests
         {
             using (var ortam = new UpdaterOrtami("[ClientSettings]\nModulName=KIOSKV2\nVersion=1.0.0.0\n"))
             {
-                Directory.CreateDirectory(Path.Combine(ortam.PaketKlasoru, "kioskv2"));
-                using (var zip = new ZipArchive(File.Create(Path.Combine(ortam.PaketKlasoru, "kioskv2", "1.1.0.0.zip")), ZipArchiveMode.Create))
+                using (var zip = new ZipArchive(File.Create(ortam.PaketYolu("kioskv2", "1.1.0.0.zip")), ZipArchiveMode.Create))
                 {
                     zip.CreateEntryFromFile(UpdaterOrtami.ModulStandIn, "KioskWinApp.exe");
                     using (var yazici = new StreamWriter(zip.CreateEntry("Veri/ayar.txt").Open()))
@@ -90,7 +87,7 @@ namespace UpdaterV2.Tests
                         yazici.Write("yeni ayar");
                     }
                 }
-                File.AppendAllText(ortam.Yol("Ayarlar.ini"), "Url=" + ortam.SunucuBaslat() + "\n");
+                ortam.SunucuBaslat();
                 // An empty download left over from an earlier run.
                 File.WriteAllBytes(ortam.Yol(Guid.NewGuid() + ".zip"), new byte[0]);
                 ortam.UpdaterBaslat();
@@ -107,9 +104,8 @@ namespace UpdaterV2.Tests
         {
             using (var ortam = new UpdaterOrtami("[ClientSettings]\nModulName=KIOSKV2\nVersion=1.0.0.0\n"))
             {
-                Directory.CreateDirectory(Path.Combine(ortam.PaketKlasoru, "kioskv2"));
-                File.WriteAllText(Path.Combine(ortam.PaketKlasoru, "kioskv2", "1.1.0.0.zip"), "bozuk paket");
-                File.AppendAllText(ortam.Yol("Ayarlar.ini"), "Url=" + ortam.SunucuBaslat() + "\n");
+                File.WriteAllText(ortam.PaketYolu("kioskv2", "1.1.0.0.zip"), "bozuk paket");
+                ortam.SunucuBaslat();
                 ortam.ModulKopyala("KioskWinApp.exe");
                 ortam.UpdaterBaslat();
 
@@ -127,9 +123,8 @@ namespace UpdaterV2.Tests
         {
             using (var ortam = new UpdaterOrtami("[ClientSettings]\nModulName=SINIFV2\nVersion=1.0.0.0\n"))
             {
-                Directory.CreateDirectory(Path.Combine(ortam.PaketKlasoru, "sinifv2"));
-                File.WriteAllBytes(Path.Combine(ortam.PaketKlasoru, "sinifv2", "1.0.0.0.zip"), new byte[] { 1, 2 });
-                File.AppendAllText(ortam.Yol("Ayarlar.ini"), "Url=" + ortam.SunucuBaslat() + "\n");
+                File.WriteAllBytes(ortam.PaketYolu("sinifv2", "1.0.0.0.zip"), new byte[] { 1, 2 });
+                ortam.SunucuBaslat();
                 ortam.ModulKopyala("ClassroomWinAppService.exe", "ClassroomWinApp.exe");
                 ortam.UpdaterBaslat();
 
