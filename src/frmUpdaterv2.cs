@@ -34,7 +34,7 @@ namespace UpdaterV2
 
         public string imagePath = Application.StartupPath + "\\files\\background.jpg";
         readonly string url = "https://updates.example/";
-        private bool launcherDownloadComplated = false;
+        private bool launcherDownloadCompleted = false;
         private string fileGuidName = "";
         private string downloadFilePath = "";
         private string moduleName = "";
@@ -187,10 +187,10 @@ namespace UpdaterV2
 
         private async Task UpdateStart()
         {
-            while (!launcherDownloadComplated)
+            while (!launcherDownloadCompleted)
             {
                 await Task.Delay(200);
-                if (launcherDownloadComplated) { break; }
+                if (launcherDownloadCompleted) { break; }
             }
             versionServer = new VersionControl();
             var deneme = await CheckUpdateV2();
@@ -214,13 +214,13 @@ namespace UpdaterV2
                 }
                 else //Modulu güncelliyor en yeni versiyon kurulu olan
                 {
-                    ChanceProgressLabel("Uygulamanız güncel, başlatılıyor.. " + this.moduleName);
+                    ChangeProgressLabel("Uygulamanız güncel, başlatılıyor.. " + this.moduleName);
                     ModulBaslat(500, this.moduleName);
                 }
             }
             else // Modulu güncelliyor en yeni versiyon kurulu olan
             {
-                ChanceProgressLabel("Uygulamanız güncel, başlatılıyor.. " + this.moduleName);
+                ChangeProgressLabel("Uygulamanız güncel, başlatılıyor.. " + this.moduleName);
                 ModulBaslat(500, this.moduleName);
             }
         }
@@ -248,27 +248,27 @@ namespace UpdaterV2
                     versionServer = JsonConvert.DeserializeObject<VersionControl>(deneme.Payload.ToString());
                     if (versionServer != null)
                     {
-                        CheckLouncherUpdate(versionServer.FilePath);
+                        CheckLauncherUpdate(versionServer.FilePath);
                         Application.DoEvents();
                         await UpdateStart();
                     }
                 }
                 else //Launcherı güncelliyor en yeni versiyon kurulu olan
                 {
-                    ChanceProgressLabel("Uygulamanız güncel, başlatılıyor.. " + this.moduleName);
-                    launcherDownloadComplated = true;
+                    ChangeProgressLabel("Uygulamanız güncel, başlatılıyor.. " + this.moduleName);
+                    launcherDownloadCompleted = true;
                     await UpdateStart();
                 }
             }
             else // Launcherı güncelliyor en yeni versiyon kurulu olan
             {
-                ChanceProgressLabel("Uygulamanız güncel, başlatılıyor.. " + this.moduleName);
-                launcherDownloadComplated = true;
+                ChangeProgressLabel("Uygulamanız güncel, başlatılıyor.. " + this.moduleName);
+                launcherDownloadCompleted = true;
                 await UpdateStart();
             }
         }
 
-        private void CheckLouncherUpdate(string downloadUrl = "")
+        private void CheckLauncherUpdate(string downloadUrl = "")
         {
             fileGuidName = "";
             downloadFilePath = "";
@@ -281,7 +281,7 @@ namespace UpdaterV2
             fileGuidName = Guid.NewGuid().ToString();
             downloadFilePath = AppDomain.CurrentDomain.BaseDirectory + fileGuidName + ".zip";
             wc.DownloadFileAsync(new System.Uri(downloadUrl), downloadFilePath);
-            ChanceProgressLabel("Güncelleme Kontrol Ediliyor..");
+            ChangeProgressLabel("Güncelleme Kontrol Ediliyor..");
             this.Size = new Size(592, 336);
         }
 
@@ -388,7 +388,7 @@ namespace UpdaterV2
                 SizeSuffixes[mag]);
         }
 
-        private void CheckLouncherUpdate()
+        private void CheckLauncherUpdate()
         {
             fileGuidName = "";
             downloadFilePath = "";
@@ -404,7 +404,7 @@ namespace UpdaterV2
             downloadFilePath = AppDomain.CurrentDomain.BaseDirectory + fileGuidName + ".zip";
             Uri uri = new Uri(requestUrl);
             wc.DownloadFileAsync(uri, downloadFilePath);
-            ChanceProgressLabel("Güncelleme Kontrol Ediliyor..");
+            ChangeProgressLabel("Güncelleme Kontrol Ediliyor..");
             this.Size = new Size(592, 336);
         }
 
@@ -415,15 +415,15 @@ namespace UpdaterV2
             double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
             double percentage = totalBytes > 0 ? bytesIn / totalBytes * 100 : 0;
             durum = string.Format("İndirilen : %{0} - {1} / {2}", int.Parse(Math.Truncate(percentage).ToString()), SizeSuffix(e.BytesReceived), SizeSuffix(e.TotalBytesToReceive));
-            ChanceProgressLabel(durum);
-            ChanceProgressbarValue(int.Parse(Math.Truncate(percentage).ToString()));
+            ChangeProgressLabel(durum);
+            ChangeProgressbarValue(int.Parse(Math.Truncate(percentage).ToString()));
         }
 
         private void Launcher_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
             if (File.ReadAllBytes(downloadFilePath).Length > 1)
             {
-                ChanceProgressLabel("Çalışan uygulamalar kontrol ediliyor..");
+                ChangeProgressLabel("Çalışan uygulamalar kontrol ediliyor..");
 
                 Process[] pro = Process.GetProcesses();
                 var list = pro.Where(t => t.ProcessName == "Updater.Update")
@@ -457,11 +457,11 @@ namespace UpdaterV2
                         }
                     }
                 }
-                ChanceProgressLabel("Güncelleme dosyası çalıştırılıyor..");
+                ChangeProgressLabel("Güncelleme dosyası çalıştırılıyor..");
 
                 Application.Exit();
             }
-            launcherDownloadComplated = true;
+            launcherDownloadCompleted = true;
         }
 
         private async Task GuncellemeVarmi(string moduleName)
@@ -487,11 +487,11 @@ namespace UpdaterV2
                         default:
                             break;
                     }
-                    string fileVersustion = "-1";
+                    string fileVersion = "-1";
                     long fileLength = -1;
                     try
                     {
-                        fileVersustion = FileVersionInfo.GetVersionInfo(path).FileVersion;
+                        fileVersion = FileVersionInfo.GetVersionInfo(path).FileVersion;
                         FileInfo fileInfo = new FileInfo(path);
                         fileLength = fileInfo.Length;
                     }
@@ -504,14 +504,14 @@ namespace UpdaterV2
                     fileGuidName = "";
                     downloadFilePath = "";
                     Thread.Sleep(2000);
-                    var requestUrl = this.url + string.Format("api/CheckUpdate?moduleName={0}&version={1}&fileLength={2}", modName, fileVersustion, fileLength);
+                    var requestUrl = this.url + string.Format("api/CheckUpdate?moduleName={0}&version={1}&fileLength={2}", modName, fileVersion, fileLength);
                     WebClient wc = new WebClient();
                     wc.Encoding = Encoding.UTF8;
 
                     fileGuidName = Guid.NewGuid().ToString();
                     downloadFilePath = AppDomain.CurrentDomain.BaseDirectory + fileGuidName + ".zip";
 
-                    ChanceProgressLabel("Güncelleme Kontrol Ediliyor.. Bekleyiniz..");
+                    ChangeProgressLabel("Güncelleme Kontrol Ediliyor.. Bekleyiniz..");
                     wc.DownloadProgressChanged += Module_DownloadProgressChanged;
                     wc.DownloadFileCompleted += Module_DownloadFileCompleted;
                     wc.DownloadFileAsync(new System.Uri(requestUrl), downloadFilePath);
@@ -723,8 +723,8 @@ namespace UpdaterV2
             double bytesIn = double.Parse(e.BytesReceived.ToString());
             double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
             double percentage = totalBytes > 0 ? bytesIn / totalBytes * 100 : 0;
-            ChanceProgressLabel(string.Format("İndirilen : %{0} - {1} / {2}", int.Parse(Math.Truncate(percentage).ToString()), SizeSuffix(e.BytesReceived), SizeSuffix(e.TotalBytesToReceive)));
-            ChanceProgressbarValue(int.Parse(Math.Truncate(percentage).ToString()));
+            ChangeProgressLabel(string.Format("İndirilen : %{0} - {1} / {2}", int.Parse(Math.Truncate(percentage).ToString()), SizeSuffix(e.BytesReceived), SizeSuffix(e.TotalBytesToReceive)));
+            ChangeProgressbarValue(int.Parse(Math.Truncate(percentage).ToString()));
         }
 
         [Obsolete]
@@ -739,7 +739,7 @@ namespace UpdaterV2
                     progressBar1.Visible = false;
                 }));
 
-                ChanceProgressLabel("Dosya çıkartılıyor..");
+                ChangeProgressLabel("Dosya çıkartılıyor..");
                 using (FileStream fileStream = File.OpenRead(downloadFilePath))
                 {
                     try
@@ -769,7 +769,7 @@ namespace UpdaterV2
             }
             else
             {
-                ChanceProgressLabel("Uygulamanız güncel");
+                ChangeProgressLabel("Uygulamanız güncel");
                 if (File.Exists(downloadFilePath))
                 {
                     File.Delete(downloadFilePath);
@@ -780,7 +780,7 @@ namespace UpdaterV2
                     progressBar1.Visible = false;
                 }));
                 string modName = _iniislem.oku("ClientSettings", "ModulAdi");
-                ChanceProgressLabel("Uygulamanız güncel, Uygulama başlatılıyor.." + modName);
+                ChangeProgressLabel("Uygulamanız güncel, Uygulama başlatılıyor.." + modName);
                 Thread.Sleep(100);
                 indirmeIslemiBitti = true;
             }
@@ -801,7 +801,7 @@ namespace UpdaterV2
                 }));
 
                 //dosya indirildi, zipi açıyor
-                ChanceProgressLabel("Dosya çıkartılıyor..");
+                ChangeProgressLabel("Dosya çıkartılıyor..");
                 bool cikartilamadi = false;
                 await Task.Factory.StartNew(() =>
                 {
@@ -883,7 +883,7 @@ namespace UpdaterV2
             }
             else
             {
-                ChanceProgressLabel("Uygulamanız güncel");
+                ChangeProgressLabel("Uygulamanız güncel");
                 if (File.Exists(downloadFilePath))
                 {
                     File.Delete(downloadFilePath);
@@ -908,13 +908,13 @@ namespace UpdaterV2
                 }
                 lblGuncelleniyor.Visible = false;
 
-                ChanceProgressLabel("Uygulamanız güncel, başlatılıyor.. " + moduleName);
+                ChangeProgressLabel("Uygulamanız güncel, başlatılıyor.. " + moduleName);
                 ModulBaslat(500, moduleName);
                 indirmeIslemiBitti = true;
             }
         }
         #endregion
-        private void ChanceProgressbarValue(int progresValue)
+        private void ChangeProgressbarValue(int progressValue)
         {
             if (this.InvokeRequired)
             {
@@ -928,17 +928,17 @@ namespace UpdaterV2
                 progressBar1.Invoke(new MethodInvoker(() =>
                 {
                     progressBar1.Visible = true;
-                    progressBar1.Value = progresValue;
+                    progressBar1.Value = progressValue;
                 }));
             }
             this.Size = new Size(592, 366);
             progressBar1.Visible = true;
-            progressBar1.Value = progresValue;
+            progressBar1.Value = progressValue;
             Application.DoEvents();
 
         }
 
-        private void ChanceProgressLabel(string value)
+        private void ChangeProgressLabel(string value)
         {
             if (lblGuncelleniyor.InvokeRequired)
             {
