@@ -76,8 +76,8 @@ namespace UpdaterV2
             try
             {
                 var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-                var sayf = folder.GetFiles("*.zip").Where(s => s.Name.Length==40).ToList();
-                foreach (var file in sayf)
+                var zipDosyalari = folder.GetFiles("*.zip").Where(s => s.Name.Length==40).ToList();
+                foreach (var file in zipDosyalari)
                 {
                     if (file.Length == 0 && file.FullName != downloadFilePath)
                     {
@@ -164,7 +164,7 @@ namespace UpdaterV2
             string requestUrl = url + string.Format("api/CheckUpdate?moduleName={0}&version={1}", this.moduleName.ToLower(), this.appCurrentVersion);
 
             lblVersion.Text = appCurrentVersion.ToString();
-            Uri url2 = new Uri(requestUrl);
+            Uri requestUri = new Uri(requestUrl);
             ResultDto control = new ResultDto();
             using (var client = new HttpClient())
             {
@@ -172,7 +172,7 @@ namespace UpdaterV2
                 string response;
                 try
                 {
-                    response = await client.GetStringAsync(url2);
+                    response = await client.GetStringAsync(requestUri);
                     control = Newtonsoft.Json.JsonConvert.DeserializeObject<ResultDto>(response);
                 }
                 catch (Exception ex)
@@ -193,12 +193,12 @@ namespace UpdaterV2
                 if (launcherDownloadCompleted) { break; }
             }
             versionServer = new VersionControl();
-            var deneme = await CheckUpdateV2();
-            if (deneme.Success)
+            var kontrolSonucu = await CheckUpdateV2();
+            if (kontrolSonucu.Success)
             {
-                if (deneme.Payload != null)
+                if (kontrolSonucu.Payload != null)
                 {
-                    versionServer = JsonConvert.DeserializeObject<VersionControl>(deneme.Payload.ToString());
+                    versionServer = JsonConvert.DeserializeObject<VersionControl>(kontrolSonucu.Payload.ToString());
                     if (versionServer != null)
                     {
 
@@ -228,10 +228,10 @@ namespace UpdaterV2
         private async Task UpdateStartLauncher()
         {
             versionServer = new VersionControl();
-            var deneme = await CheckLauncherV2();
-            if (deneme.Success)
+            var kontrolSonucu = await CheckLauncherV2();
+            if (kontrolSonucu.Success)
             {
-                if (deneme.Payload != null)
+                if (kontrolSonucu.Payload != null)
                 {
 
                     if (lblGuncelleniyor.InvokeRequired)
@@ -245,7 +245,7 @@ namespace UpdaterV2
                     {
                         lblGuncelleniyor.Visible = false;
                     }
-                    versionServer = JsonConvert.DeserializeObject<VersionControl>(deneme.Payload.ToString());
+                    versionServer = JsonConvert.DeserializeObject<VersionControl>(kontrolSonucu.Payload.ToString());
                     if (versionServer != null)
                     {
                         CheckLauncherUpdate(versionServer.FilePath);
@@ -296,7 +296,7 @@ namespace UpdaterV2
             WebClient wc = new WebClient();
             wc.Encoding = Encoding.UTF8;
             lblVersion.Text = appVer.ToString();
-            Uri url2 = new Uri(requestUrl);
+            Uri requestUri = new Uri(requestUrl);
             ResultDto control = new ResultDto();
             using (var client = new HttpClient())
             {
@@ -304,7 +304,7 @@ namespace UpdaterV2
                 string response;
                 try
                 {
-                    response = await client.GetStringAsync(url2);
+                    response = await client.GetStringAsync(requestUri);
                     control = Newtonsoft.Json.JsonConvert.DeserializeObject<ResultDto>(response);
                 }
                 catch (Exception ex)
@@ -426,11 +426,11 @@ namespace UpdaterV2
                 ChangeProgressLabel("Çalışan uygulamalar kontrol ediliyor..");
 
                 Process[] pro = Process.GetProcesses();
-                var list = pro.Where(t => t.ProcessName == "Updater.Update")
+                var updaterUpdateList = pro.Where(t => t.ProcessName == "Updater.Update")
                         .ToList();
-                if (list.Count > 0)
+                if (updaterUpdateList.Count > 0)
                 {
-                    foreach (var item in list)
+                    foreach (var item in updaterUpdateList)
                     {
                         item.Kill();
 
@@ -439,16 +439,16 @@ namespace UpdaterV2
                 startInfoLauncher.CreateNoWindow = false;
                 startInfoLauncher.UseShellExecute = false;
                 startInfoLauncher.FileName = AppDomain.CurrentDomain.BaseDirectory + "Updater.Update.exe";
-                var calabaInfo = "updater=" + AppDomain.CurrentDomain.BaseDirectory + fileGuidName + ".zip";
-                calabaInfo = calabaInfo.Replace('-', '>');
-                calabaInfo = calabaInfo.Replace(' ', '<');
-                startInfoLauncher.Arguments = calabaInfo;
+                var launcherArguments = "updater=" + AppDomain.CurrentDomain.BaseDirectory + fileGuidName + ".zip";
+                launcherArguments = launcherArguments.Replace('-', '>');
+                launcherArguments = launcherArguments.Replace(' ', '<');
+                startInfoLauncher.Arguments = launcherArguments;
 
-                var list1 = pro.Where(t => t.ProcessName == "Updater")
+                var updaterList = pro.Where(t => t.ProcessName == "Updater")
                       .ToList();
-                if (list1.Count > 1)
+                if (updaterList.Count > 1)
                 {
-                    foreach (var item in list1)
+                    foreach (var item in updaterList)
                     {
                         //Launcher si kapatmayı engello
                         if (item.Id != Process.GetCurrentProcess().Id)
