@@ -292,10 +292,7 @@ namespace UpdaterV2
             string appVer = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).FileVersion;
             lblVersion.Text = appVer.ToString();
 
-            var requestUrl = this.url + "api/CheckUpdate?moduleName=launcher&version=" + appVer + "";
-            WebClient wc = new WebClient();
-            wc.Encoding = Encoding.UTF8;
-            lblVersion.Text = appVer.ToString();
+            var requestUrl = this.url + "api/CheckUpdate?moduleName=launcher&version=" + appVer;
             Uri requestUri = new Uri(requestUrl);
             ResultDto control = new ResultDto();
             using (var client = new HttpClient())
@@ -395,7 +392,7 @@ namespace UpdaterV2
             string appVer = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).FileVersion;
             lblVersion.Text = appVer.ToString();
 
-            var requestUrl = this.url + "api/CheckUpdate?moduleName=launcher&version=" + appVer + "";
+            var requestUrl = this.url + "api/CheckUpdate?moduleName=launcher&version=" + appVer;
             WebClient wc = new WebClient();
             wc.Encoding = Encoding.UTF8;
             wc.DownloadProgressChanged += Launcher_DownloadProgressChanged;
@@ -759,7 +756,6 @@ namespace UpdaterV2
                     }
                     catch (Exception ex)
                     {
-                        var calaba = JsonConvert.SerializeObject(ex);
                         Log.HataLoguYaz("Module_DownloadFileCompleted2");
                     }
                 }
@@ -830,7 +826,6 @@ namespace UpdaterV2
                     catch (Exception ex)
                     {
                         cikartilamadi = true;
-                        var calaba = JsonConvert.SerializeObject(ex);
                         Log.HataLoguYaz("Module_DownloadFileCompleted => " + ex);
                         MessageBox.Show("Module_DownloadFileCompleted => " + ex);
                     }

@@ -33,7 +33,7 @@ namespace UpdaterV2.Helpers
         public void yaz(string bölüm, string başlık, string değer)
         {
             // The result is ignored, so a failed write is never reported.
-            long sonuç = WritePrivateProfileString(bölüm, başlık, değer, this.kök);
+            WritePrivateProfileString(bölüm, başlık, değer, this.kök);
         }
 
         public string oku(string bölüm, string başlık)
@@ -42,7 +42,7 @@ namespace UpdaterV2.Helpers
             StringBuilder sb = new StringBuilder(255);
             // Values longer than 254 characters come back cut short, and a missing key returns an
             // empty string rather than null.
-            int sonuç = GetPrivateProfileString(bölüm, başlık, "", sb, 255, this.kök);
+            GetPrivateProfileString(bölüm, başlık, "", sb, 255, this.kök);
             return sb.ToString();
         }
     }
