@@ -12,8 +12,19 @@ namespace Aspose.Zip
     {
         private readonly ZipArchive zip;
 
-        public Archive(string dosyaYolu) : this(File.OpenRead(dosyaYolu))
+        public Archive(string dosyaYolu)
         {
+            var akis = File.OpenRead(dosyaYolu);
+            try
+            {
+                zip = new ZipArchive(akis, ZipArchiveMode.Read);
+            }
+            catch
+            {
+                // Not a ZIP: the file is closed before the error goes on, so it can be deleted.
+                akis.Dispose();
+                throw;
+            }
         }
 
         public Archive(Stream akis)
